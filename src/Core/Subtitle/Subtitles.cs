@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using YoutubeExplode.Models.ClosedCaptions;
+
+namespace WeTube.Core.Subtitle
+{
+    // subtitles for a specific translation channel
+    public class Subtitles
+    {
+
+        // subtitles to save mem
+        public Dictionary<long, List<SubItem>> segments;
+
+        public Subtitles()
+        {
+            this.segments = new Dictionary<long, List<SubItem>>();
+        }
+
+        public SubItem getSubItem(long inTime)
+        {
+            // Finds the bucket by integer division, so an item must be stored in every segment its
+            // time span reaches to be found.
+            long segNo = inTime / SubProcessor.SEGMENT_TIME;
+            SubItem sub = null;
+            if (segments.ContainsKey(segNo))
+            {
+                foreach (SubItem tmp in segments[segNo])
+                {
+                    // The range is half-open, so at a boundary the next item wins.
+                    if (tmp.start <= inTime && inTime < tmp.nextStart)
+                    {
+                        sub = tmp;
+                        break;
+                    }
+                }
+            }
+
+            // Null when no bucket or item covers the time.
+            return sub;
+        }
+    }
+}
