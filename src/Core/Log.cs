@@ -13,6 +13,11 @@ namespace WeTube.Core
             printMsg("*** Debug: " + msg);
         }
 
+        public static void i(Object msg)
+        {
+            printMsg("*** Info: " + msg);
+        }
+
         public static void w(Object msg)
         {
             printMsg("*** Warning: " + msg);

@@ -2,7 +2,6 @@ using System;
 using System.Net.Mail;
 using System.Windows;
 using System.Windows.Controls;
-using WeTube.Windows;
 
 namespace WeTube.Core.License
 {

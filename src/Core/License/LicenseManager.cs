@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using WeTube.Windows;
 
 namespace WeTube.Core.License
 {

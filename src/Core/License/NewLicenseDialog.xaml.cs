@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using WeTube.Windows;
 using MtrDev.WebView2.Interop;
 using MtrDev.WebView2.Wpf;
 using MtrDev.WebView2.Wrapper;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using YoutubeExplode.Models.ClosedCaptions;
 
 namespace WeTube.Core.Subtitle
 {
