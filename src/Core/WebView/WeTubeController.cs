@@ -606,13 +606,13 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
                 return;
             }
 
-            isBeingInVideo = false;
             // Player state is reset only when the URL really changes. DocumentStateChanged fires
             // several times for one page, and running onNewVideo each time would inject the
-            // scripts and request subtitles again. isBeingInVideo is cleared first, so any later
-            // event on the same URL turns the video buttons off.
+            // scripts and request subtitles again. isBeingInVideo is cleared only here too, so a
+            // later event on the same URL keeps the video buttons as they are.
             if (!currentUrl.Equals(url))
             {
+                isBeingInVideo = false;
                 currentUrl = url;
                 currentPlayerMilliseconds = 0;
                 if (IsAVideoLink(currentUrl))
