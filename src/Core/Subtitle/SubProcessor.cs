@@ -114,6 +114,15 @@ namespace WeTube.Core.Subtitle
             }
         }
 
+        /// <summary>
+        /// Kept apart so that parseSubtitlesInfo loads no System.Speech type when languageCode is
+        /// set.
+        /// </summary>
+        string getVoiceCultureName()
+        {
+            return AppOptions.instance.GetCurrentVoice().Culture.Name;
+        }
+
         async Task parseSubtitlesInfo(String jsonString)
         {
             Log.d("Parsing subtitles information...");
@@ -124,7 +133,7 @@ namespace WeTube.Core.Subtitle
             }
             // An explicit languageCode wins; otherwise the culture of the currently selected voice
             // is used.
-            var lang = languageCode == null ? AppOptions.instance.GetCurrentVoice().Culture.Name : languageCode;
+            var lang = languageCode == null ? getVoiceCultureName() : languageCode;
             lang = getYouTubeLanguage(lang);
             String baseUrl = null;
             bool needTranslate = false;
