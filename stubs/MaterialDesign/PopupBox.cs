@@ -20,6 +20,9 @@ namespace MaterialDesignThemes.Wpf
         {
             popup.PlacementTarget = this;
             popup.SetBinding(Popup.IsOpenProperty, new Binding(nameof(IsChecked)) { Source = this, Mode = BindingMode.TwoWay });
+            // While open, the button takes no hits, so the click that closes the popup does not reopen it.
+            popup.Opened += (sender, e) => IsHitTestVisible = false;
+            popup.Closed += (sender, e) => IsHitTestVisible = true;
             IsEnabledChanged += (sender, e) =>
             {
                 if (!IsEnabled) IsChecked = false;
