@@ -46,6 +46,21 @@ namespace WeTube.Tests
         }
 
         [Fact]
+        public void MuxedStreamsAmongTheAudioTracksSortByTheirBitrate()
+        {
+            // itag 36 has no known bitrate and itag 17 has 24 kbps, though 36 has the larger picture.
+            var muxed240 = new MuxedStreamInfo(36, 200, AudioEncoding.Aac, VideoEncoding.Mp4V, new Resolution(320, 240));
+            var muxed144 = new MuxedStreamInfo(17, 100, AudioEncoding.Aac, VideoEncoding.Mp4V, new Resolution(176, 144));
+            var set = new MediaStreamInfoSet(new[] { muxed720, muxed240, muxed144 }, new[] { audioAac },
+                new VideoStreamInfo[0], DateTimeOffset.Now.AddHours(1));
+            var info = new MediaStreamsInfo("title", set);
+
+            Assert.Equal(new MediaStreamInfo[] { muxed720, audioAac, muxed144, muxed240 },
+                info.audioStreams.Select(s => s.rawInfo));
+            Assert.All(info.audioStreams.ToList(), s => Assert.True(info.audioStreams.Remove(s)));
+        }
+
+        [Fact]
         public void IsExpiredFollowsValidUntil()
         {
             Assert.False(MakeInfo(DateTimeOffset.Now.AddHours(1)).IsExpired());
@@ -92,6 +107,10 @@ namespace WeTube.Tests
 
             progress.RemoveSegment(audio);
             Assert.Equal(1, progress.Maximum);
+            Assert.Equal(0.5, progress.Value);
+
+            // A late report from a removed segment does not bring it back.
+            progress.UpdateProgress(audio, 1);
             Assert.Equal(0.5, progress.Value);
         }
     }

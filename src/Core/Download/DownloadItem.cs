@@ -25,9 +25,8 @@ namespace WeTube.Core.Download
         private const string ARG_DOWNLOAD_FILE_TOKEN = "downloadFileToken";
 
         /// <summary>
-        /// Only [DataMember] members are stored with the DataContract attributes, but the manager
-        /// saves the list with Newtonsoft.Json, which serializes public fields such as the stream
-        /// objects as well.
+        /// Only [DataMember] members are stored: Newtonsoft.Json, which the manager saves the list
+        /// with, follows the DataContract attributes too, so the stream objects are not stored.
         /// </summary>
         [DataMember]
         public string videoUrl;
@@ -179,8 +178,8 @@ namespace WeTube.Core.Download
         /// <summary>
         /// Gets fresh stream info when the cached info is missing or expired, then picks the video
         /// stream with the same resolution and codec and the audio stream with the same bitrate and
-        /// codec. Any failure is swallowed, which leaves both streams null, and the caller then
-        /// reports Error.
+        /// codec. Any failure is swallowed, which leaves the streams as they were; with neither,
+        /// the caller then reports Error.
         /// </summary>
         private async Task refreshStreamsInfoAsync()
         {
@@ -193,8 +192,8 @@ namespace WeTube.Core.Download
                 {
                     foreach (var item in mediaStreamInfo.videoStreams)
                     {
-                        var raw = item.rawInfo as VideoStreamInfo;
-                        if (raw.Resolution.Width == width && raw.Resolution.Height == height && raw.VideoEncoding == vcodec)
+                        // The set holds muxed streams too, so the stream's own properties are read.
+                        if (item.Width == width && item.Height == height && item.VCodec == vcodec)
                         {
                             // found
                             this.videoStream = item;
@@ -207,8 +206,7 @@ namespace WeTube.Core.Download
                 {
                     foreach (var item in mediaStreamInfo.audioStreams)
                     {
-                        var raw = item.rawInfo as AudioStreamInfo;
-                        if (raw.Bitrate == bitrate && raw.AudioEncoding == acodec)
+                        if (item.Bitrate == bitrate && item.ACodec == acodec)
                         {
                             // found
                             this.audioStream = item;
@@ -259,13 +257,9 @@ namespace WeTube.Core.Download
         public async Task<bool> TryToDownload()
         {
             this.allProgressInfo = MainWindow.Current.weTubeController.allDownloadProgressInfo;
-            // retrieve mediaStreamInfo again for updated link
-            if (videoStream == null && audioStream == null)
-            {
-                // The refresh runs only when both streams are null, as they are after reloading
-                // from storage when the stored data did not bring them back.
-                await refreshStreamsInfoAsync();
-            }
+            // retrieve mediaStreamInfo again for updated link; the refresh returns at once while
+            // the cached info is still valid, and after reloading from storage there is none.
+            await refreshStreamsInfoAsync();
 
             if (videoStream == null && audioStream == null)
             {
@@ -446,9 +440,9 @@ namespace WeTube.Core.Download
                 }
             }
 
-            // Runs even after a failed or canceled download stage; Status is switched to
+            // Skipped after a failed or canceled download stage; otherwise Status is switched to
             // Processing here.
-            if (withCombining)
+            if (canContinue() && withCombining)
             {
                 Status = DownloadStatus.Processing;
 

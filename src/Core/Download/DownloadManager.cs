@@ -59,8 +59,7 @@ namespace WeTube.Core.Download
                 item.bitrate = audioStream.Bitrate;
             }
 
-            // new DateTime() is DateTime.MinValue, so every item gets the same start time.
-            item.startTime = new DateTime();
+            item.startTime = DateTime.Now;
             if (videoStream != null)
             {
                 item.width = videoStream.Width;

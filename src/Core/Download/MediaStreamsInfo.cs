@@ -56,9 +56,9 @@ namespace WeTube.Core.Download
         // organized media streams
         public SortedSet<StreamInfoObject> videoStreams = new SortedSet<StreamInfoObject>();
         /// <summary>
-        /// Sorted best first by StreamInfoObject.CompareTo; muxed streams are added here too.
+        /// Sorted best first by StreamInfoObject.AudioComparer; muxed streams are added here too.
         /// </summary>
-        public SortedSet<StreamInfoObject> audioStreams = new SortedSet<StreamInfoObject>();
+        public SortedSet<StreamInfoObject> audioStreams = new SortedSet<StreamInfoObject>(StreamInfoObject.AudioComparer);
         public SortedSet<StreamInfoObject> muxedStreams = new SortedSet<StreamInfoObject>();
         public MediaStreamsInfo(string title, MediaStreamInfoSet mediaStreamInfoSet)
         {

@@ -82,9 +82,11 @@ namespace WeTube.Core.Download
         {
             try
             {
+                lock (syncLock)
                 {
-                    // Runs without the lock, so a call racing AddSegment or RemoveSegment can
-                    // throw; the catch swallows that and the next report corrects it.
+                    // A report that arrives after its segment was removed is dropped, so the
+                    // segment is not added back.
+                    if (!valuesSegments.ContainsKey(segmentId)) return;
                     valuesSegments[segmentId] = v;
                     _value = valuesSegments.Values.Sum();
 

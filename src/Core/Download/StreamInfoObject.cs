@@ -1,5 +1,6 @@
 using YoutubeExplode.Models.MediaStreams;
 using System;
+using System.Collections.Generic;
 
 namespace WeTube.Core.Download
 {
@@ -16,7 +17,18 @@ namespace WeTube.Core.Download
         {
             this.rawInfo = rawInfo;
         }
+        /// <summary>
+        /// Orders the audio set, where a muxed stream goes by its audio, as the separate audio
+        /// streams beside it do; by picture there, the order would not be transitive.
+        /// </summary>
+        public static readonly IComparer<StreamInfoObject> AudioComparer = Comparer<StreamInfoObject>.Create((a, b) => a.CompareTo(b, true));
+
         public int CompareTo(StreamInfoObject that)
+        {
+            return CompareTo(that, false);
+        }
+
+        private int CompareTo(StreamInfoObject that, bool byAudio)
         {
             // Null entries sort after every real stream.
             if (rawInfo == null) 
@@ -28,9 +40,9 @@ namespace WeTube.Core.Download
                 return -1;
             }
 
-            // A muxed stream counts as both video and audio, so it compares through the video
-            // branch first.
-            if (IsVideo && that.IsVideo)
+            // A muxed stream counts as both video and audio, so outside the audio set it
+            // compares through the video branch first.
+            if (!byAudio && IsVideo && that.IsVideo)
             {
                 // higher goes first
                 int c = that.Height.CompareTo(Height);
