@@ -98,13 +98,13 @@ backFrame();
         public void toggleSlowMode()
         {
             var code = @"
-//msFrameStep
+//slow mode: one tenth of normal speed, as setPlaybackRate gives, or back to normal
     function checkDesiredAPI() {
         var video = document.getElementsByTagName('video')[0];
         if (!video) {return 'No Your API';}
         video.pause();
         //video.seekToNextFrame();
-        video.msFrameStep(TRUE);
+        video.playbackRate = video.playbackRate == 0.1 ? 1 : 0.1;
         return 'I am sorry';
     }
     checkDesiredAPI();

@@ -1,6 +1,7 @@
 using Notifications.Wpf;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text.RegularExpressions;
@@ -651,6 +652,8 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
         /// </summary>
         void OnSubtitlesAvailableListener.OnSubtitlesAvailable(Subtitles subtitles)
         {
+            // A late result of an earlier request, for a video no longer shown, is dropped.
+            if (subtitles != subProcessor.subtitles) return;
             this.subtitles = subtitles;
             _ = mainWindow.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -704,7 +707,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
                 // The page sends the player's currentTime in seconds as a string. For example,
                 // "pt:12.345" becomes 12345 ms. Text that does not parse is dropped without
                 // changing the player position.
-                if (double.TryParse(timeString, out time)) {
+                if (double.TryParse(timeString, NumberStyles.Float, CultureInfo.InvariantCulture, out time)) {
                     OnTimeChanged((long)(time * 1000));
                 }
                 return;
@@ -882,7 +885,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
                                var settingButton = controls.getElementsByClassName('ytp-settings-button')[0];
                                if (settingButton) {
                                    clickElement(settingButton);
-                                   sleep(300);
+                                   await sleep(300);
                                    var settingMenu = document.getElementsByClassName('ytp-popup ytp-settings-menu')[0];
                                    if (settingMenu){
                                        var qualityMenuButton = null;
@@ -898,7 +901,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
                                        }
                                        if (qualityMenuButton) {
                                            clickElement(qualityMenuButton);
-                                           sleep(300);
+                                           await sleep(300);
                                            var qualityMenu = document.getElementsByClassName('ytp-popup ytp-settings-menu')[0];
                                            if (qualityMenu) {
                                                var qualityItemContainer = qualityMenu.getElementsByClassName('ytp-panel ytp-quality-menu ytp-panel-animate-forward')[0];
