@@ -73,8 +73,9 @@ namespace WeTube.Core
                 string pref = Properties.Settings.Default.SpeechVoice;
                 if (pref == null || pref.Length == 0)
                 {
-                    // A new synthesizer is created on each call just to read its default voice.
-                    var speech = new SpeechSynthesizer();
+                    // A new synthesizer is created on each call just to read its default voice,
+                    // and disposed at the end of this block.
+                    using var speech = new SpeechSynthesizer();
                     pref = speech.Voice.Name;
                 }
                 return pref;
@@ -99,7 +100,7 @@ namespace WeTube.Core
         {
             // default to the current voice
             VoiceInfo info = null;
-            var speech = new SpeechSynthesizer();
+            using var speech = new SpeechSynthesizer();
             foreach (InstalledVoice v in speech.GetInstalledVoices())
             {
                 if (v.VoiceInfo.Name.Equals(voiceName))

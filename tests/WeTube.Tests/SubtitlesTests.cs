@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -105,6 +106,23 @@ namespace WeTube.Tests
             Assert.Equal("Hello it's me", subtitles.getSubItem(2000).text);
             Assert.Equal("Second line", subtitles.getSubItem(4000).text);
             Assert.Null(subtitles.getSubItem(500));
+        }
+
+        [Fact]
+        public void ReadsTheDotDecimalTimesUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var defaultCulture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("Hello it's me", FetchSubtitles("en-US").getSubItem(2000).text);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
+            }
         }
 
         [Fact]

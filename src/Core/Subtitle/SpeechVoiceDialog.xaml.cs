@@ -24,6 +24,7 @@ namespace WeTube.Core.Subtitle
 
             Owner = MainWindow.Current;
             speechSynthesizer = new SpeechSynthesizer();
+            this.Closed += (sender, e) => speechSynthesizer.Dispose();
 
             this.Loaded += SpeechVoiceDialog_Loaded;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -83,9 +84,9 @@ namespace WeTube.Core.Subtitle
                     }
                 }
             } 
-            catch
+            catch (Exception e)
             {
-
+                Log.e("Could not get subtitles: " + e.Message);
             }
         }
 
@@ -285,9 +286,9 @@ namespace WeTube.Core.Subtitle
                 try
                 {
                      // Seconds with fractions become whole milliseconds, e.g. "12.345" gives
-                     // 12345. Parsing uses the current culture's decimal separator.
-                     start = (long)(double.Parse(node.GetAttribute("start")) * 1000);
-                     dur = (long)(double.Parse(node.GetAttribute("dur")) * 1000);
+                     // 12345. The dot is the decimal separator whatever the current culture.
+                     start = (long)(double.Parse(node.GetAttribute("start"), CultureInfo.InvariantCulture) * 1000);
+                     dur = (long)(double.Parse(node.GetAttribute("dur"), CultureInfo.InvariantCulture) * 1000);
                 } 
                 catch (Exception e)
                 {

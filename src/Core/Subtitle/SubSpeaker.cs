@@ -82,9 +82,9 @@ namespace WeTube.Core.Subtitle
                 var expectedEndtime = DateTimeOffset.Now.ToUnixTimeMilliseconds() + subItem.nextStart - subItem.start;
                 expectedEndtimeMap[promp] = expectedEndtime;
             }
-            catch
+            catch (Exception e)
             {
-
+                Log.e("Could not speak a subtitle: " + e.Message);
             }
         }
 

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.Principal;
@@ -60,14 +61,15 @@ namespace WeTube.Core.Subtitle
             string srcPath = REG_SRC_PATH;
             string dstPath = REG_DST_PATH;
 
-            RegistryKey keyOne = Registry.LocalMachine.OpenSubKey(srcPath);
+            using RegistryKey keyOne = Registry.LocalMachine.OpenSubKey(srcPath);
             if (keyOne != null && keyOne.GetSubKeyNames() != null)
             {
                 foreach (string keyPath in keyOne.GetSubKeyNames())
                 {
                     string dstVoicePath = dstPath + "\\" + keyPath;
+                    using RegistryKey dstKey = Registry.LocalMachine.OpenSubKey(dstVoicePath);
                     // One missing voice is enough to prompt, so the loop stops early.
-                    if (Registry.LocalMachine.OpenSubKey(dstVoicePath) == null)
+                    if (dstKey == null)
                     {
                         found = true;
                         break;
@@ -100,9 +102,17 @@ namespace WeTube.Core.Subtitle
             // "runas" with UseShellExecute asks Windows to elevate through the consent prompt.
             startInfo.Verb = "runas";
 
-            Process.Start(startInfo);
-            // The current instance exits as soon as the new one is started, even if that one is
-            // declined.
+            try
+            {
+                Process.Start(startInfo);
+            }
+            catch (Win32Exception e)
+            {
+                // The consent prompt was declined, so no new instance runs and this one stays.
+                Log.e("Could not restart as administrator: " + e.Message);
+                return;
+            }
+            // The current instance exits as soon as the new one is started.
             Application.Current.Shutdown();
         }
 
@@ -129,7 +139,7 @@ namespace WeTube.Core.Subtitle
             string srcPath = REG_SRC_PATH;
             string dstPath = REG_DST_PATH;
 
-            RegistryKey keyOne = Registry.LocalMachine.OpenSubKey(srcPath);
+            using RegistryKey keyOne = Registry.LocalMachine.OpenSubKey(srcPath);
             if (keyOne != null && keyOne.GetSubKeyNames() != null)
             {
                 foreach (string keyPath in keyOne.GetSubKeyNames())
@@ -154,7 +164,7 @@ namespace WeTube.Core.Subtitle
             // copy subkey values
 
             // first obtain all subkeys in the given key
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(srcPath);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(srcPath);
             // Root values are already copied before this check, so a missing source key logs
             // twice.
             if (key == null)
@@ -191,7 +201,7 @@ namespace WeTube.Core.Subtitle
         private void copyRegValues(string srcPath, string dstPath)
         {
             // source key
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(srcPath);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(srcPath);
             if(key == null)
             {
                 Log.e("Could not open: " + srcPath);
@@ -218,6 +228,8 @@ namespace WeTube.Core.Subtitle
                 Log.e("Could not create: " + dstPath);
                 return;
             }
+            // The destination key, opened or created above, is closed when this method returns.
+            using RegistryKey openedKey = newKey;
 
             string[] valueNames = key.GetValueNames();
             if (valueNames == null || valueNames.Length == 0)
