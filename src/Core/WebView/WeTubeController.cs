@@ -248,7 +248,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
             qualityMenuItems.Add(mainWindow.menuQualityHighest);
             qualityMenuItems.Add(mainWindow.menuQuality144);
             qualityMenuItems.Add(mainWindow.menuQuality240);
-            qualityMenuItems.Add(mainWindow.menuQuality320);
+            qualityMenuItems.Add(mainWindow.menuQuality360);
             qualityMenuItems.Add(mainWindow.menuQuality480);
             qualityMenuItems.Add(mainWindow.menuQuality720);
             qualityMenuItems.Add(mainWindow.menuQuality1080);
