@@ -38,7 +38,7 @@ namespace WeTube.Tests
         }
 
         /// <summary>
-        /// The arguments DownloadItem.combileFiles builds for a separate video and audio stream.
+        /// The arguments DownloadItem.combineFiles builds for a separate video and audio stream.
         /// </summary>
         private static string CombineArgs(string videoFile, string audioFile, string outputFile)
         {

@@ -355,7 +355,7 @@ namespace WeTube.Core.Download
             // parts get GUID names in the app data folder.
             string titleFilenameSafe = FileUtils.toSafeFileName(title);
             string audioFile = null;
-            string audioStorageFile;
+            string storageFile;
             if (canContinue() && withAudio && !muxedVideoAudio)
             {
                 try
@@ -363,18 +363,18 @@ namespace WeTube.Core.Download
                     if (audioOnly)
                     {
                         // if only audio track is the destination. No video
-                        audioStorageFile = System.IO.Path.Combine(downloadFolder, titleFilenameSafe + "." + audioStream.AudioFileExtension);
+                        storageFile = System.IO.Path.Combine(downloadFolder, titleFilenameSafe + "." + audioStream.AudioFileExtension);
                     }
                     else
                     {
                         // still neeed video, so audio is just temporary
-                        audioStorageFile = System.IO.Path.Combine(dataFolder, System.Guid.NewGuid().ToString() + "." + audioStream.AudioFileExtension);
+                        storageFile = System.IO.Path.Combine(dataFolder, System.Guid.NewGuid().ToString() + "." + audioStream.AudioFileExtension);
                     }
                     // An existing file is never overwritten; a unique path is chosen instead.
-                    audioStorageFile = FileUtils.toUniqueFilePath(audioStorageFile);
-                    Log.d("Downloading audio to " + audioStorageFile);
-                    await DownloadManager.youtubeClient.DownloadMediaStreamAsync(audioStream.rawInfo, audioStorageFile, audioProgressHandler, cancellationTokenSource.Token);
-                    audioFile = audioStorageFile;
+                    storageFile = FileUtils.toUniqueFilePath(storageFile);
+                    Log.d("Downloading audio to " + storageFile);
+                    await DownloadManager.youtubeClient.DownloadMediaStreamAsync(audioStream.rawInfo, storageFile, audioProgressHandler, cancellationTokenSource.Token);
+                    audioFile = storageFile;
                     if (!audioOnly)
                     {
                         // audio stored in temp folder, 
@@ -382,11 +382,11 @@ namespace WeTube.Core.Download
                     }
                     else
                     {
-                        output = audioStorageFile;
+                        output = storageFile;
                         SetOutputFilePath(output);
                     }
                     // Cleared so the same variable can hold the video path next.
-                    audioStorageFile = null;
+                    storageFile = null;
                 }
                 catch (OperationCanceledException)
                 {
@@ -410,13 +410,13 @@ namespace WeTube.Core.Download
                     if (withCombining)
                     {
                         // if need combining, store in temp folder, so video is just temporary
-                        audioStorageFile = System.IO.Path.Combine(dataFolder, System.Guid.NewGuid().ToString() + "." + videoStream.VideoFileExtension);
+                        storageFile = System.IO.Path.Combine(dataFolder, System.Guid.NewGuid().ToString() + "." + videoStream.VideoFileExtension);
                     }
                     else
                     {
-                        audioStorageFile = System.IO.Path.Combine(downloadFolder, titleFilenameSafe + "." + videoStream.VideoFileExtension);
+                        storageFile = System.IO.Path.Combine(downloadFolder, titleFilenameSafe + "." + videoStream.VideoFileExtension);
                     }
-                    videoFile = FileUtils.toUniqueFilePath(audioStorageFile);
+                    videoFile = FileUtils.toUniqueFilePath(storageFile);
                     Log.d("Downloading video to " + videoFile);
                     await DownloadManager.youtubeClient.DownloadMediaStreamAsync(videoStream.rawInfo, videoFile, videoProgressHandler, cancellationTokenSource.Token);
                     if (withCombining)
@@ -448,9 +448,9 @@ namespace WeTube.Core.Download
 
                 // The combined result keeps the video's container extension, which matches the
                 // audio filter in the dialog.
-                audioStorageFile = titleFilenameSafe + "." + videoStream.VideoFileExtension;
-                audioStorageFile = System.IO.Path.Combine(downloadFolder, audioStorageFile);
-                audioStorageFile = FileUtils.toUniqueFilePath(audioStorageFile);
+                storageFile = titleFilenameSafe + "." + videoStream.VideoFileExtension;
+                storageFile = System.IO.Path.Combine(downloadFolder, storageFile);
+                storageFile = FileUtils.toUniqueFilePath(storageFile);
 
                 string video_file = videoFile;
                 string audio_file = "";
@@ -461,9 +461,9 @@ namespace WeTube.Core.Download
                     audio_file = videoFile;
                 try
                 {
-                    if (await combileFiles(video_file, audio_file, audioStorageFile, combineFilesProgressHandler, cancellationTokenSource.Token))
+                    if (await combineFiles(video_file, audio_file, storageFile, combineFilesProgressHandler, cancellationTokenSource.Token))
                     {
-                        SetOutputFilePath(audioStorageFile);
+                        SetOutputFilePath(storageFile);
                     }
                     else
                     {
@@ -528,7 +528,7 @@ namespace WeTube.Core.Download
         /// input 0 when the video stream is muxed. -y overwrites the output path, which is already
         /// unique.
         /// </summary>
-        Task<bool> combileFiles(string videoFile, string audioFile, string vOutputFile, IProgress<double> reporter, CancellationToken ct)
+        Task<bool> combineFiles(string videoFile, string audioFile, string vOutputFile, IProgress<double> reporter, CancellationToken ct)
         {
             return Task.Run(() =>
             {
@@ -544,12 +544,12 @@ namespace WeTube.Core.Download
                 else
                     audio = "1:a:0";
 
-                string vb = "-i \"" + videoFile + "\"";
+                string args = "-i \"" + videoFile + "\"";
                 if (!videoStream.IsMuxed)
-                    vb += " -i \"" + audioFile + "\"";
-                vb += " -c copy -y -map 0:v:0 -map " + audio + " \"" + vOutputFile + "\" ";
+                    args += " -i \"" + audioFile + "\"";
+                args += " -c copy -y -map 0:v:0 -map " + audio + " \"" + vOutputFile + "\" ";
 
-                string finalArgs = vb;
+                string finalArgs = args;
                 Log.i("Calling ffmpeg with args " + finalArgs);
 
                 bool ret = FileUtils.execPluginBackground(ffmpeg, finalArgs, out string out_str, vOutputFile, reporter, title,

@@ -91,17 +91,17 @@ namespace WeTube.Core.Download
         {
             try
             {
-                string wsz = null;
+                string json = null;
                 if (downloadItems.Count > 0)
                 {
-                    wsz = JsonConvert.SerializeObject(downloadItems);
+                    json = JsonConvert.SerializeObject(downloadItems);
                 }
 
                 // An empty list is stored as an empty string, which Load treats as nothing to
                 // load.
-                if (wsz == null)
-                    wsz = "";
-                AppOptions.instance.downloadItems = wsz;
+                if (json == null)
+                    json = "";
+                AppOptions.instance.downloadItems = json;
             }
             catch
             {
@@ -113,9 +113,9 @@ namespace WeTube.Core.Download
         {
             try
             {
-                string wsz = AppOptions.instance.downloadItems;
-                if (wsz == null || wsz.Length == 0) return;
-                DownloadItem[] items = JsonConvert.DeserializeObject<DownloadItem[]>(wsz);
+                string json = AppOptions.instance.downloadItems;
+                if (json == null || json.Length == 0) return;
+                DownloadItem[] items = JsonConvert.DeserializeObject<DownloadItem[]>(json);
                 // The list is replaced only after deserialization succeeds; a malformed store
                 // leaves it empty and only logs the error.
                 downloadItems.Clear();
