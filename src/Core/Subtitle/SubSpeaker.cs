@@ -76,11 +76,11 @@ namespace WeTube.Core.Subtitle
             var text = subItem.text;
             try
             {
-                var promp = speechSynthesizer.SpeakAsync(text);
+                var prompt = speechSynthesizer.SpeakAsync(text);
                 // The deadline is now plus the gap to the next caption, e.g. start 5000 and
                 // nextStart 8000 give three seconds from now.
                 var expectedEndtime = DateTimeOffset.Now.ToUnixTimeMilliseconds() + subItem.nextStart - subItem.start;
-                expectedEndtimeMap[promp] = expectedEndtime;
+                expectedEndtimeMap[prompt] = expectedEndtime;
             }
             catch (Exception e)
             {

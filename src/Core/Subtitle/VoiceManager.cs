@@ -61,10 +61,10 @@ namespace WeTube.Core.Subtitle
             string srcPath = REG_SRC_PATH;
             string dstPath = REG_DST_PATH;
 
-            using RegistryKey keyOne = Registry.LocalMachine.OpenSubKey(srcPath);
-            if (keyOne != null && keyOne.GetSubKeyNames() != null)
+            using RegistryKey oneCoreKey = Registry.LocalMachine.OpenSubKey(srcPath);
+            if (oneCoreKey != null && oneCoreKey.GetSubKeyNames() != null)
             {
-                foreach (string keyPath in keyOne.GetSubKeyNames())
+                foreach (string keyPath in oneCoreKey.GetSubKeyNames())
                 {
                     string dstVoicePath = dstPath + "\\" + keyPath;
                     using RegistryKey dstKey = Registry.LocalMachine.OpenSubKey(dstVoicePath);
@@ -139,10 +139,10 @@ namespace WeTube.Core.Subtitle
             string srcPath = REG_SRC_PATH;
             string dstPath = REG_DST_PATH;
 
-            using RegistryKey keyOne = Registry.LocalMachine.OpenSubKey(srcPath);
-            if (keyOne != null && keyOne.GetSubKeyNames() != null)
+            using RegistryKey oneCoreKey = Registry.LocalMachine.OpenSubKey(srcPath);
+            if (oneCoreKey != null && oneCoreKey.GetSubKeyNames() != null)
             {
-                foreach (string keyPath in keyOne.GetSubKeyNames())
+                foreach (string keyPath in oneCoreKey.GetSubKeyNames())
                 {
                     // full reg path for each voice
                     string srcVoicePath = srcPath + "\\" + keyPath;

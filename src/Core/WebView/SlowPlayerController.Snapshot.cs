@@ -11,7 +11,7 @@ namespace WeTube.Core.WebView
         /// The capture script gives '' when the page has no video, and nothing is saved then;
         /// otherwise {title, data} with the frame as base64 JPEG.
         /// </summary>
-        private void processPhotoResultt(ExecuteScriptCompletedEventArgs e)
+        private void processPhotoResult(ExecuteScriptCompletedEventArgs e)
         {
             var photo = JToken.Parse(e.ResultAsJson) as JObject;
             if (photo == null)

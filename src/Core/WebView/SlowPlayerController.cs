@@ -99,7 +99,7 @@ backFrame();
         {
             var code = @"
 //slow mode: one tenth of normal speed, as setPlaybackRate gives, or back to normal
-    function checkDesiredAPI() {
+    function toggleSlowMode() {
         var video = document.getElementsByTagName('video')[0];
         if (!video) {return 'No Your API';}
         video.pause();
@@ -107,7 +107,7 @@ backFrame();
         video.playbackRate = video.playbackRate == 0.1 ? 1 : 0.1;
         return 'I am sorry';
     }
-    checkDesiredAPI();
+    toggleSlowMode();
 ";
             webview.ExecuteScript(code, (ExecuteScriptCompletedEventArgs e) =>
             {
@@ -131,7 +131,7 @@ backFrame();
             // callback.
             webview.ExecuteScript(captureFrameJS, (ExecuteScriptCompletedEventArgs e) =>
             {
-                processPhotoResultt(e);
+                processPhotoResult(e);
             });
         }
 

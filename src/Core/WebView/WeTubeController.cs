@@ -1064,10 +1064,10 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
 
         private void ButtonBuyProLicense_Click(object sender, RoutedEventArgs e)
         {
-            NewLicenseDialog newFeatureDialog = new NewLicenseDialog();
-            newFeatureDialog.Width = mainWindow.Width;
-            newFeatureDialog.Height = mainWindow.Height;
-            newFeatureDialog.Show();
+            NewLicenseDialog newLicenseDialog = new NewLicenseDialog();
+            newLicenseDialog.Width = mainWindow.Width;
+            newLicenseDialog.Height = mainWindow.Height;
+            newLicenseDialog.Show();
         }
 
         private void ButtonActivate_Click(object sender, RoutedEventArgs e)
