@@ -49,7 +49,7 @@ namespace WeTube.Core
             }
         }
 
-        public string preferedVideoQuality
+        public string preferredVideoQuality
         {
             get
             {

@@ -565,7 +565,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
                 SubSpeaker.instance.setSpeakerVoice();
                 // Subtitles are fetched again after a voice change so that speech continues with
                 // the new voice.
-                CheckSubtitlesAvaiable();
+                CheckSubtitlesAvailable();
             }
         }
 
@@ -628,14 +628,14 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
 
         private void onNewVideo(string currentUrl)
         {
-            CheckSubtitlesAvaiable();
+            CheckSubtitlesAvailable();
 
             InjectAutoVideoQuality();
 
             injectVideoListeners();
         }
 
-        private void CheckSubtitlesAvaiable()
+        private void CheckSubtitlesAvailable()
         {
             // Subtitles are cleared and the speaker is disabled before the new request. Until the
             // listener reports, no subtitle from the previous video can be spoken. A new
@@ -735,7 +735,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
         private void MenuQuality_Click(object sender, RoutedEventArgs e)
         {
             string tag = (string)((MenuItem)sender).Tag;
-            AppOptions.instance.preferedVideoQuality = tag;
+            AppOptions.instance.preferredVideoQuality = tag;
             setSelectedQualityMenuItem();
         }
 
@@ -751,7 +751,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
                 // A preference of "-1" picks the first real quality in the player's list and "0"
                 // picks the last item. Any other value must equal a label's leading digits, and
                 // when nothing matches the last item is used as well.
-                if (AppOptions.instance.preferedVideoQuality.Equals(item.Tag))
+                if (AppOptions.instance.preferredVideoQuality.Equals(item.Tag))
                 {
                     item.IsChecked = true;
                 }
@@ -849,7 +849,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
                         }
 
                         function selectQuality(qualityItems) {
-                           var desiredQuality = '" + AppOptions.instance.preferedVideoQuality + @"'; 
+                           var desiredQuality = '" + AppOptions.instance.preferredVideoQuality + @"'; 
                            var selectedElement = null;
                            if (desiredQuality === '-1') {
                                selectedElement = null;
