@@ -65,8 +65,7 @@ namespace WeTube.Core.Download
         private void CheckboxMuxedTrackOnly_Click(object sender, RoutedEventArgs e)
         {
             // IsChecked is a nullable bool; an indeterminate (null) state counts as unchecked.
-            bool v = (bool)(checkboxMuxedTrackOnly.IsChecked == null ? false : checkboxMuxedTrackOnly.IsChecked);
-            AppOptions.instance.isMuxedTracksOnly = v;
+            AppOptions.instance.isMuxedTracksOnly = checkboxMuxedTrackOnly.IsChecked == true;
             InitDownloadOptions();
         }
 
@@ -279,10 +278,9 @@ namespace WeTube.Core.Download
         /// </summary>
         public void startDownload()
         {
-            var youTubeUri = youtubeUri;
             var title = mediaStreamInfo.title;
             var mainProgress = MainWindow.Current.weTubeController.allDownloadProgressInfo;
-            var item = DownloadManager.instance.startDownload(mediaStreamInfo, youTubeUri, title, videoTrack, audioTrack, mainProgress);
+            DownloadManager.instance.startDownload(mediaStreamInfo, youtubeUri, title, videoTrack, audioTrack, mainProgress);
         }
     }
 }

@@ -343,7 +343,6 @@ namespace WeTube.Core.Download
 
             bool audioOnly = !withVideo;
 
-            string output = null;
             List<string> deleteFiles = new List<string>();
 
             Status = DownloadStatus.Downloading;
@@ -382,8 +381,7 @@ namespace WeTube.Core.Download
                     }
                     else
                     {
-                        output = storageFile;
-                        SetOutputFilePath(output);
+                        SetOutputFilePath(storageFile);
                     }
                     // Cleared so the same variable can hold the video path next.
                     storageFile = null;
@@ -425,8 +423,7 @@ namespace WeTube.Core.Download
                     }
                     else
                     {
-                        output = videoFile;
-                        SetOutputFilePath(output);
+                        SetOutputFilePath(videoFile);
                     }
                 }
                 catch (OperationCanceledException)
@@ -452,7 +449,6 @@ namespace WeTube.Core.Download
                 storageFile = System.IO.Path.Combine(downloadFolder, storageFile);
                 storageFile = FileUtils.toUniqueFilePath(storageFile);
 
-                string video_file = videoFile;
                 string audio_file = "";
                 // prefer to combine from audioFie, if not combine from videoStream if it has muxed
                 if (audioFile != null)
@@ -461,7 +457,7 @@ namespace WeTube.Core.Download
                     audio_file = videoFile;
                 try
                 {
-                    if (await combineFiles(video_file, audio_file, storageFile, combineFilesProgressHandler, cancellationTokenSource.Token))
+                    if (await combineFiles(videoFile, audio_file, storageFile, combineFilesProgressHandler, cancellationTokenSource.Token))
                     {
                         SetOutputFilePath(storageFile);
                     }
@@ -549,10 +545,9 @@ namespace WeTube.Core.Download
                     args += " -i \"" + audioFile + "\"";
                 args += " -c copy -y -map 0:v:0 -map " + audio + " \"" + vOutputFile + "\" ";
 
-                string finalArgs = args;
-                Log.i("Calling ffmpeg with args " + finalArgs);
+                Log.i("Calling ffmpeg with args " + args);
 
-                bool ret = FileUtils.execPluginBackground(ffmpeg, finalArgs, out string out_str, vOutputFile, reporter, title,
+                bool ret = FileUtils.execPluginBackground(ffmpeg, args, out _, vOutputFile, reporter, title,
                     ct);
 
                 Log.i("Returned from ffmpeg with value " + ret);

@@ -127,7 +127,7 @@ namespace WeTube.Core.Subtitle
         async Task parseSubtitlesInfo(String jsonString)
         {
             Log.d("Parsing subtitles information...");
-            var arr = (Newtonsoft.Json.Linq.JArray) Newtonsoft.Json.Linq.JArray.Parse(jsonString);
+            var arr = Newtonsoft.Json.Linq.JArray.Parse(jsonString);
             if (arr == null)
             {
                 return;

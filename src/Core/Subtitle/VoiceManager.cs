@@ -58,15 +58,12 @@ namespace WeTube.Core.Subtitle
         {
             bool found = false;
 
-            string srcPath = REG_SRC_PATH;
-            string dstPath = REG_DST_PATH;
-
-            using RegistryKey oneCoreKey = Registry.LocalMachine.OpenSubKey(srcPath);
+            using RegistryKey oneCoreKey = Registry.LocalMachine.OpenSubKey(REG_SRC_PATH);
             if (oneCoreKey != null && oneCoreKey.GetSubKeyNames() != null)
             {
                 foreach (string keyPath in oneCoreKey.GetSubKeyNames())
                 {
-                    string dstVoicePath = dstPath + "\\" + keyPath;
+                    string dstVoicePath = REG_DST_PATH + "\\" + keyPath;
                     using RegistryKey dstKey = Registry.LocalMachine.OpenSubKey(dstVoicePath);
                     // One missing voice is enough to prompt, so the loop stops early.
                     if (dstKey == null)
@@ -136,17 +133,14 @@ namespace WeTube.Core.Subtitle
 
         private void copyVoicesFromOneCoreToWin32()
         {
-            string srcPath = REG_SRC_PATH;
-            string dstPath = REG_DST_PATH;
-
-            using RegistryKey oneCoreKey = Registry.LocalMachine.OpenSubKey(srcPath);
+            using RegistryKey oneCoreKey = Registry.LocalMachine.OpenSubKey(REG_SRC_PATH);
             if (oneCoreKey != null && oneCoreKey.GetSubKeyNames() != null)
             {
                 foreach (string keyPath in oneCoreKey.GetSubKeyNames())
                 {
                     // full reg path for each voice
-                    string srcVoicePath = srcPath + "\\" + keyPath;
-                    string dstVoicePath = dstPath + "\\" + keyPath;
+                    string srcVoicePath = REG_SRC_PATH + "\\" + keyPath;
+                    string dstVoicePath = REG_DST_PATH + "\\" + keyPath;
 
                     // now copy each voice key
                     copyVoice(srcVoicePath, dstVoicePath);

@@ -452,8 +452,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
         /// </summary>
         private void Webview_NewWindowRequested(object sender, MtrDev.WebView2.Wrapper.NewWindowRequestedEventArgs e)
         {
-            string uri = e.Uri;
-            if (IsFilteredUri(uri))
+            if (IsFilteredUri(e.Uri))
             {
                 e.Handled = true;
             }
@@ -986,8 +985,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
             if (uri == null) {
                 return false;
             }
-            String uriString = uri;
-            return VIDEO_AD_REGEX.IsMatch(uriString);
+            return VIDEO_AD_REGEX.IsMatch(uri);
         }
 
         private bool IsAnnotationUri(string uri)
@@ -995,9 +993,8 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
             if (uri == null) {
                 return false;
             }
-            String uriString = uri;
             foreach (string candidate in ANNOTATION_URLS) {
-                if (uriString.Contains(candidate)) {
+                if (uri.Contains(candidate)) {
                     return true;
                 }
             }
