@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using WeTube.Core;
 using WeTube.Core.Download;
+using WeTube.Core.Subtitle;
 
 namespace WeTube
 {
@@ -21,9 +22,9 @@ namespace WeTube
         private void App_Startup(object sender, StartupEventArgs e)
         {
             Log.d("-------------- Starting WeTube...");
-            // Passing "importvoices" on the command line makes the main window import voices once
-            // it has loaded.
-            if (e.Args != null && e.Args.Contains("importvoices"))
+            // Passing VoiceManager.IMPORT_VOICE on the command line makes the main window import
+            // voices once it has loaded.
+            if (e.Args != null && e.Args.Contains(VoiceManager.IMPORT_VOICE))
             {
                 importingVoice = true;
             }

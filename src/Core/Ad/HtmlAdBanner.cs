@@ -14,8 +14,7 @@ namespace WeTube.Core.Ad
         private WebView2Control webview;
 
         /// <summary>
-        /// Must match the id hard-coded inside the add and remove scripts; changing only this
-        /// constant leaves the scripts out of step.
+        /// The banner iframe's id, written into the add and remove scripts.
         /// </summary>
         private const string bannerAdId = "a3ffe31d";
         private const string adSpaceId = "weSpaceElement";
@@ -35,7 +34,7 @@ namespace WeTube.Core.Ad
             // stack iframes.
             string script = @"
 function addAdBanner() {
-    const wtAdBannerId = 'a3ffe31d';    
+    const wtAdBannerId = '" + bannerAdId + @"';    
     if (document.getElementById(wtAdBannerId)) { return;}
    
     var wtBanner = document.createElement('iframe');
@@ -61,7 +60,7 @@ addAdBanner();
         {
             string script = @"
 function removeAdBanner() {
-    const wtAdBannerId = 'a3ffe31d';    
+    const wtAdBannerId = '" + bannerAdId + @"';    
     var bannerAd = document.getElementById(wtAdBannerId);
     if (!bannerAd) { return;}   
     bannerAd.remove();
