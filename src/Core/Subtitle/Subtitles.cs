@@ -22,12 +22,12 @@ namespace WeTube.Core.Subtitle
             SubItem sub = null;
             if (segments.ContainsKey(segNo))
             {
-                foreach (SubItem tmp in segments[segNo])
+                foreach (SubItem item in segments[segNo])
                 {
                     // The range is half-open, so at a boundary the next item wins.
-                    if (tmp.start <= inTime && inTime < tmp.nextStart)
+                    if (item.start <= inTime && inTime < item.nextStart)
                     {
-                        sub = tmp;
+                        sub = item;
                         break;
                     }
                 }
