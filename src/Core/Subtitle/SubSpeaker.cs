@@ -73,10 +73,9 @@ namespace WeTube.Core.Subtitle
 
 		public void Speak(SubItem subItem)
 		{
-            var text = subItem.text;
             try
             {
-                var prompt = speechSynthesizer.SpeakAsync(text);
+                var prompt = speechSynthesizer.SpeakAsync(subItem.text);
                 // The deadline is now plus the gap to the next caption, e.g. start 5000 and
                 // nextStart 8000 give three seconds from now.
                 var expectedEndtime = DateTimeOffset.Now.ToUnixTimeMilliseconds() + subItem.nextStart - subItem.start;

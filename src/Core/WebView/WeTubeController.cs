@@ -558,8 +558,7 @@ var blockBannerAdsStyle =`" + blockBannerAdsStyleText + @"`;
             SpeechVoiceDialog speechVoiceDialog = new SpeechVoiceDialog();
             speechVoiceDialog.ShowDialog();
             if (speechVoiceDialog.isOKPressed) {
-                string selectedVoiceName = speechVoiceDialog.selectedVoice;
-                AppOptions.instance.speechVoice = selectedVoiceName;
+                AppOptions.instance.speechVoice = speechVoiceDialog.selectedVoice;
                 setSpeechVoiceMenu();
                 SubSpeaker.instance.setSpeakerVoice();
                 // Subtitles are fetched again after a voice change so that speech continues with
